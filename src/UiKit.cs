@@ -65,7 +65,7 @@ namespace SkillExam
                 }
                 // This is used only when GDI gave nothing; DeviceDpi reflects the monitor the
                 // control is on.
-                if (dpi <= 0 && c != null) try { dpi = c.DeviceDpi; } catch { }
+                if (dpi <= 0 && c != null) try { dpi = DeviceDpi(c); } catch { }
                 if (dpi <= 0) dpi = 96;
                 // 144 DPI gives 1.5, and 192 gives 2.0. Everything sized with ToPixels follows
                 // this value, so it must be set before any control is built.
@@ -82,6 +82,10 @@ namespace SkillExam
             }
             catch { ScaleFactor = 1f; LargeScreen = false; }
         }
+
+        // Mono has no Control.DeviceDpi and rejects a whole method that reads it, so the read sits
+        // in its own method: only this call fails there, inside InitDpi's try.
+        static int DeviceDpi(Control c) { return c.DeviceDpi; }
 
         // -------- 用户偏好（ui.ini，key=value）--------
         static string PrefPath()
