@@ -190,8 +190,8 @@ namespace SkillExam
         {
             int cw = ClientSize.Width, ch = ClientSize.Height;
             // Below a minimum client size the layout is skipped, so a tiny resize cannot give
-            // controls negative widths.
-            if (cw < UiKit.ToPixels(240) || ch < UiKit.ToPixels(280)) return;
+            // controls negative widths; so is a resize from the constructor before close exists.
+            if (close == null || cw < UiKit.ToPixels(240) || ch < UiKit.ToPixels(280)) return;
             int m = UiKit.ToPixels(28), w = cw - UiKit.ToPixels(56);
             close.SetBounds(cw - UiKit.ToPixels(28) - UiKit.ToPixels(96), ch - UiKit.ToPixels(30) - UiKit.ToPixels(32), UiKit.ToPixels(96), UiKit.ToPixels(32));
             pg.SetBounds(m, close.Top - UiKit.ToPixels(14) - UiKit.ToPixels(14), w, UiKit.ToPixels(14));
