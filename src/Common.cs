@@ -1,14 +1,14 @@
 using System;
 using System.IO;
 using System.Text;
-using System.Windows.Forms;
 
 namespace SkillExam
 {
     // 公共：程序目录、离线包目录、快捷方式（.lnk，按 MS-SHLLINK 直接写出，不依赖 COM）
     public static class Common
     {
-        public static string ExeDir() { return Path.GetDirectoryName(Application.ExecutablePath); }
+        // 程序所在目录（应用程序基目录，不带末尾分隔符）
+        public static string ExeDir() { return AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\', '/'); }
 
         // 安装布局：讲师端\app（内含 server\）；没有则 null
         public static string FindPayload()
