@@ -96,7 +96,7 @@ namespace SkillExam.Tests
             });
             Assert.True(File.Exists(Path.Combine(d, "学员端", "学员端.exe")));
             Assert.True(File.Exists(Path.Combine(d, "学员端", "卸载.exe")));
-            Assert.False(Directory.Exists(Path.Combine(d, "讲师端", "讲师服务端.exe")));
+            Assert.False(File.Exists(Path.Combine(d, "讲师端", "讲师服务端.exe")));
             Assert.Equal(Path.Combine(d, "学员端"), Entry(" - 学员端"));
             Assert.Null(Entry(" - 讲师端"));
             // 立即启动 is ticked by default: the installed 学员端.exe is running.
