@@ -61,6 +61,20 @@ namespace SkillExam.Tests
         }
 
         [Fact]
+        public void SilentInstallAgainKeepsTheServerConfig()
+        {
+            string d = H.TempDir(), app = Path.Combine(d, "讲师端", "app");
+            Assert.Equal(0, H.Setup("/silent /teacher /d=" + d));
+            string cfg = Path.Combine(app, "server", "config.json");
+            File.WriteAllText(cfg, "{\"internal_key\": \"changed\"}");
+            Assert.Equal(0, H.Setup("/silent /teacher /d=" + d));
+
+            Assert.Equal("{\"internal_key\": \"changed\"}", File.ReadAllText(cfg));
+            Assert.Equal(new[] { "server" }, Directory.GetFileSystemEntries(app).Select(Path.GetFileName));
+            Assert.Single(File.ReadAllLines(Path.Combine(app, "server", "python", "python311._pth")), l => l.Trim() == "..");
+        }
+
+        [Fact]
         public void WizardInstallsTheTickedComponentAndLaunchesIt()
         {
             ClearEntries();
