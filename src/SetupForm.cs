@@ -129,7 +129,7 @@ namespace SkillExam
                 hy = Place(headTitle, hp, hy, hw, UiKit.ToPixels(10));
                 hy = Place(Subtitle, hp, hy, hw, UiKit.ToPixels(18));
                 hy = Place(meta, hp, hy, hw, UiKit.ToPixels(12));
-                int fw = UiKit.ToPixels(250); int fh = Meas(foot.Text, foot.Font, fw) + UiKit.ToPixels(10);
+                int fw = UiKit.ToPixels(250); int fh = Mh(foot.Text, foot.Font, fw) + UiKit.ToPixels(10);
                 // The footer is pinned to the bottom of the sidebar, but never placed above y=300
                 // in logical units, so a short window cannot push it up over the meta block.
                 foot.SetBounds(hp, Math.Max(UiKit.ToPixels(300), head.Height - fh - UiKit.ToPixels(26)), fw, fh);
@@ -222,9 +222,9 @@ namespace SkillExam
             if (topTitle == null || topVer == null) return;
             titleBar.Height = UiKit.ToPixels(48);
             if (logoTop != null) logoTop.SetBounds(UiKit.ToPixels(14), UiKit.ToPixels(10), UiKit.ToPixels(28), UiKit.ToPixels(28));
-            int th = Meas(topTitle.Text, topTitle.Font, UiKit.ToPixels(680));
+            int th = Meas(topTitle.Text, topTitle.Font, 680);
             topTitle.SetBounds(UiKit.ToPixels(52), Math.Max(UiKit.ToPixels(4), (titleBar.Height - th) / 2), UiKit.ToPixels(680), th);
-            int tv = Meas(topVer.Text, topVer.Font, UiKit.ToPixels(374));
+            int tv = Meas(topVer.Text, topVer.Font, 374);
             topVer.SetBounds(Math.Max(UiKit.ToPixels(60), titleBar.Width - UiKit.ToPixels(386)), Math.Max(UiKit.ToPixels(4), (titleBar.Height - tv) / 2), UiKit.ToPixels(374), tv);
         }
 
@@ -281,9 +281,9 @@ namespace SkillExam
         int Mh(string text, Font f, int pw) { return Meas(text, f, (int)Math.Round(Math.Max(pw, 40) / UiKit.ScaleFactor)); }
 
         /// <summary>按文字高度排版单行/多行文本，返回下一个子控件应放的 y（含 gap）。</summary>
-        static int Place(Label l, int x, int y, int w, int gap)
+        int Place(Label l, int x, int y, int w, int gap)
         {
-            int h = Meas(l.Text, l.Font, w);
+            int h = Mh(l.Text, l.Font, w);
             l.SetBounds(x, y, w, h);
             return y + h + gap;
         }

@@ -118,6 +118,31 @@ namespace SkillExam.Tests
         }
 
         [Fact]
+        public void WizardSidebarTextFitsAtScaledDpi()
+        {
+            H.OnUi(() =>
+            {
+                try
+                {
+                    UiKit.ForceDpi = 120;
+                    SetupForm f = new SetupForm();
+                    f.Show();
+                    H.Pump(() => false, 300);
+                    Panel side = f.Controls.OfType<Panel>().Single(p => p.Dock == DockStyle.Left);
+                    // A meta text long enough to wrap in any font, laid out again by a resize.
+                    side.Controls.OfType<Label>().Single(l => l.Text.StartsWith("竞赛时间")).Text = string.Concat(Enumerable.Repeat("竞赛地点 青禾区蓝领百川职业技能培训学校 ", 6));
+                    f.Height += 20;
+                    H.Pump(() => false, 100);
+                    foreach (Label l in side.Controls.OfType<Label>())
+                        Assert.True(TextRenderer.MeasureText(l.Text.Replace("\n", "\r\n"), l.Font, new System.Drawing.Size(l.Width, 0),
+                            TextFormatFlags.WordBreak | TextFormatFlags.TextBoxControl).Height <= l.Height, l.Text);
+                    f.Close();
+                }
+                finally { UiKit.ForceDpi = 0; UiKit.ScaleFactor = 1f; }
+            });
+        }
+
+        [Fact]
         public void ScreenshotModesWriteTheirFiles()
         {
             string d = H.TempDir();
