@@ -167,6 +167,9 @@ namespace SkillExam
             pg = new ProgressBar { Visible = false };
             cancel = new Button { Text = "取消" }; Style(cancel, false, false);
             cancel.Click += delegate { Close(); };
+            // Cancel, Esc and the title bar's close all end here; while the install worker runs,
+            // the window stays open.
+            FormClosing += delegate (object s, FormClosingEventArgs e) { if (running) e.Cancel = true; };
             back = new Button { Text = "上一步", Visible = false }; Style(back, false, false);
             back.Click += delegate { page--; Render(); };
             next = new Button { Text = "下一步" }; Style(next, true, true);
@@ -609,11 +612,11 @@ namespace SkillExam
             // or DLLs would make File.Create fail.
             UiKit.CloseRunningApps(dir);
             BackgroundWorker w = new BackgroundWorker();
+            bool ok = false;
             w.DoWork += delegate
             {
                 try
                 {
-                    running = true;
                     Directory.CreateDirectory(dir);
                     // 讲师端/学员端装进安装目录下两个子目录
                     string tdir = System.IO.Path.Combine(dir, "讲师端");
@@ -735,6 +738,7 @@ namespace SkillExam
                     if (compStudent) RegComp(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LLBC技能竞赛考试系统 - 学员端", sdir, " - 学员端");
                     Append("安装完成。");
                     Prog(100, "安装完成");
+                    ok = true;
                     running = false;
                 }
                 catch (Exception e)
@@ -745,9 +749,10 @@ namespace SkillExam
                     MessageBox.Show("安装失败：\n" + e.Message, "安装向导");
                 }
             };
-            // The wizard moves to the Done page even after a failure; the error appears only in
-            // the log and the message box.
-            w.RunWorkerCompleted += delegate { page = 5; Render(); pg.Value = 100; };
+            // The wizard moves to the Done page only after a finished install; after a failure it
+            // goes back to the components page, and the error is in the log and the message box.
+            w.RunWorkerCompleted += delegate { page = ok ? 5 : 3; Render(); pg.Value = 100; };
+            running = true;
             w.RunWorkerAsync();
         }
 

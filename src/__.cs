@@ -165,6 +165,8 @@ namespace SkillExam
             close.Enabled = false;
             close.SetBounds(UiKit.ToPixels(636), UiKit.ToPixels(378), UiKit.ToPixels(96), UiKit.ToPixels(32));
             close.Click += delegate { Close(); };
+            // The title bar's close does nothing while the uninstall worker runs.
+            FormClosing += delegate (object s, FormClosingEventArgs e) { if (running) e.Cancel = true; };
             Controls.Add(close);
 
             Append("卸载位置：" + dir);

@@ -78,7 +78,8 @@ namespace SkillExam.Tests
         public void WizardInstallsTheTickedComponentAndLaunchesIt()
         {
             ClearEntries();
-            string d = H.TempDir();
+            string d = H.TempDir(), file = H.TempDir();
+            File.WriteAllText(file, "x");
             H.OnUi(() =>
             {
                 SetupForm f = new SetupForm();
@@ -99,12 +100,26 @@ namespace SkillExam.Tests
                 // "请至少选择一个组件。" is answered as a user would close it.
                 System.Windows.Forms.Timer box = new System.Windows.Forms.Timer { Interval = 300 };
                 box.Tick += delegate { foreach (Form o in Application.OpenForms.Cast<Form>().ToArray()) if (o != f) o.Close(); };
-                box.Start(); next.PerformClick(); box.Stop();
+                box.Start(); next.PerformClick();
                 Assert.Equal("安装", next.Text);
                 Assert.False(Directory.Exists(d));
 
+                // A folder under a file: the failed install ("安装失败" is closed by the timer)
+                // goes back to this page.
+                H.Find<Button>(f, "上一步").PerformClick();
+                H.Find<TextBox>(f, d).Text = Path.Combine(file, "sub");
+                next.PerformClick();
                 H.Find<CheckBox>(f, "学员端（装在考生机上）").Checked = true;
                 next.PerformClick();
+                Assert.True(H.Pump(() => next.Text == "安装", 60000));
+                box.Stop();
+                H.Find<Button>(f, "上一步").PerformClick();
+                H.Find<TextBox>(f, Path.Combine(file, "sub")).Text = d;
+                next.PerformClick();
+                next.PerformClick();
+                // Cancel does not close the window while the install runs.
+                H.Find<Button>(f, "取消").PerformClick();
+                Assert.False(f.IsDisposed);
                 Assert.True(H.Pump(() => next.Text == "完成", 60000));
                 next.PerformClick();
             });
@@ -174,6 +189,9 @@ namespace SkillExam.Tests
                 {
                     UninstForm u = new UninstForm(t);
                     u.Show();
+                    H.Pump(() => false, 300);
+                    u.Close();
+                    Assert.False(u.IsDisposed);
                     Assert.True(H.Pump(() => u.CloseBtn.Enabled, 60000));
                     u.CloseBtn.PerformClick();
                 });
