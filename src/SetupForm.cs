@@ -171,7 +171,7 @@ namespace SkillExam
             // the window stays open.
             FormClosing += delegate (object s, FormClosingEventArgs e) { if (running) e.Cancel = true; };
             back = new Button { Text = "上一步", Visible = false }; Style(back, false, false);
-            back.Click += delegate { page--; Render(); };
+            back.Click += delegate { if (page == 2 && dirBox != null) dir = dirBox.Text.Trim(); page--; Render(); };
             next = new Button { Text = "下一步" }; Style(next, true, true);
             next.Click += delegate { Next(); };
             AcceptButton = next; CancelButton = cancel;
@@ -375,7 +375,11 @@ namespace SkillExam
         {
             // Every page is rebuilt from the fields, so page state must live in fields such as
             // agree, dir and the comp flags, not in the controls.
+            // The old page's controls are disposed, except logBox, which lives for the whole run.
+            Control[] old = new Control[body.Controls.Count];
+            body.Controls.CopyTo(old, 0);
             body.Controls.Clear();
+            foreach (Control c in old) if (c != logBox) c.Dispose();
             // The percentage label is only shown on the install page; every other page hides it.
             if (pgPct != null) pgPct.Visible = (page == 4);
             string[] names = new string[] { "欢迎", "许可协议", "安装位置", "选择组件", "安装", "完成" };
@@ -512,14 +516,14 @@ namespace SkillExam
                 logBox.BackColor = Color.FromArgb(250, 251, 253); logBox.BorderStyle = BorderStyle.FixedSingle;
                 logBox.Font = Mono(9.5f);
                 body.Controls.Add(logBox);
-                // The bar starts at zero and only moves through Prog, unlike a marquee-style bar.
-                logBox.Visible = true; pg.Visible = true; pg.Value = 0; // 真实进度，不做 marquee
-                progLast = -1;
+                // The bar starts at zero and only moves through Prog, unlike a marquee-style bar; a
+                // re-render while the install runs (a resize) keeps the progress already shown.
+                logBox.Visible = true; pg.Visible = true; if (!running) { pg.Value = 0; progLast = -1; } // 真实进度，不做 marquee
                 pgPct.AutoSize = false; pgPct.Font = Fnt(10f, false);
                 pgPct.ForeColor = Color.FromArgb(88, 96, 110);
                 pgPct.BackColor = Color.Transparent;
                 pgPct.TextAlign = ContentAlignment.MiddleLeft;
-                pgPct.Text = "准备中…";
+                if (!running) pgPct.Text = "准备中…";
             }
             else
             {
@@ -765,7 +769,7 @@ namespace SkillExam
                 k.SetValue("Publisher", "示例市青禾区蓝领百川职业技能培训学校");
                 // 写 uninst 前确认文件真的落盘了
                 if (!UiKit.FileReady(System.IO.Path.Combine(cdir, "卸载.exe")))
-                    MessageBox.Show(this, "有程序文件正在被占用，可能没写完整。\n请关闭正在运行的讲师端/学员端窗口后重新安装一次。", "安装未完成", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                    MessageBox.Show("有程序文件正在被占用，可能没写完整。\n请关闭正在运行的讲师端/学员端窗口后重新安装一次。", "安装未完成", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 k.SetValue("InstallLocation", cdir);
                 k.SetValue("DisplayIcon", System.IO.Path.Combine(cdir, "卸载.exe") + ",0");
                 // The path is quoted because the install directory may contain spaces.

@@ -207,7 +207,7 @@ namespace SkillExam
                 else if (kind == "page") { g.DrawRectangle(pen, x + w*24/100, y + h*18/100, w*52/100, h*64/100); g.DrawLine(pen, x + w*36/100, y + h*42/100, x + w*64/100, y + h*42/100); g.DrawLine(pen, x + w*36/100, y + h*60/100, x + w*64/100, y + h*60/100); }
                 else if (kind == "port") { g.DrawLine(pen, x + w*18/100, y + h*34/100, x + w*78/100, y + h*34/100); g.DrawLine(pen, x + w*78/100, y + h*34/100, x + w*64/100, y + h*20/100); g.DrawLine(pen, x + w*78/100, y + h*34/100, x + w*64/100, y + h*48/100); g.DrawLine(pen, x + w*82/100, y + h*66/100, x + w*22/100, y + h*66/100); g.DrawLine(pen, x + w*22/100, y + h*66/100, x + w*36/100, y + h*52/100); g.DrawLine(pen, x + w*22/100, y + h*66/100, x + w*36/100, y + h*80/100); }
                 else if (kind == "link") { g.DrawLine(pen, x + w*20/100, cy, x + w*78/100, cy); g.DrawLine(pen, x + w*78/100, cy, x + w*60/100, cy - h*18/100); g.DrawLine(pen, x + w*78/100, cy, x + w*60/100, cy + h*18/100); g.DrawLine(pen, x + w*20/100, y + h*30/100, x + w*20/100, y + h*70/100); }
-                else if (kind == "roster") { for (int i = 0; i < 3; i++) { int yy = box.Y + box.Height / 4 + i * (box.Height / 4); int rr = (int)Math.Max(3f, ToPixels(5)); g.FillEllipse(new SolidBrush(c), box.X + box.Width / 4 - rr / 2, yy - rr / 2, rr, rr); g.DrawLine(pen, box.X + box.Width / 4 + rr, yy, box.Right - box.Width / 4, yy); } }
+                else if (kind == "roster") { for (int i = 0; i < 3; i++) { int yy = box.Y + box.Height / 4 + i * (box.Height / 4); int rr = (int)Math.Max(3f, ToPixels(5)); g.FillEllipse(dot, box.X + box.Width / 4 - rr / 2, yy - rr / 2, rr, rr); g.DrawLine(pen, box.X + box.Width / 4 + rr, yy, box.Right - box.Width / 4, yy); } }
                 else if (kind == "setup") { for (int i = 0; i < 3; i++) { int yy = y + h * (30 + i * 20) / 100; g.DrawLine(pen, x + w * 20 / 100, yy, x + w * 80 / 100, yy); int knob = x + w * (i == 0 ? 34 : i == 1 ? 66 : 46) / 100; int rr = (int)Math.Max(2f, ToPixels(4)); g.DrawEllipse(pen, knob - rr, yy - rr, rr * 2, rr * 2); } }
                 else if (kind == "sidebar") { g.DrawRectangle(pen, x + w*10/100, y + h*16/100, w*80/100, h*68/100); g.DrawLine(pen, x + w*36/100, y + h*16/100, x + w*36/100, y + h*84/100); g.DrawLine(pen, x + w*17/100, y + h*30/100, x + w*29/100, y + h*30/100); g.DrawLine(pen, x + w*17/100, y + h*50/100, x + w*29/100, y + h*50/100); g.DrawLine(pen, x + w*17/100, y + h*70/100, x + w*29/100, y + h*70/100); }
                 else if (kind == "expand") { g.DrawLine(pen, x + w*24/100, y + h*36/100, x + w*24/100, y + h*24/100); g.DrawLine(pen, x + w*24/100, y + h*24/100, x + w*36/100, y + h*24/100); g.DrawLine(pen, x + w*64/100, y + h*24/100, x + w*76/100, y + h*24/100); g.DrawLine(pen, x + w*76/100, y + h*24/100, x + w*76/100, y + h*36/100); g.DrawLine(pen, x + w*24/100, y + h*64/100, x + w*24/100, y + h*76/100); g.DrawLine(pen, x + w*24/100, y + h*76/100, x + w*36/100, y + h*76/100); g.DrawLine(pen, x + w*64/100, y + h*76/100, x + w*76/100, y + h*76/100); g.DrawLine(pen, x + w*76/100, y + h*64/100, x + w*76/100, y + h*76/100); }
@@ -916,8 +916,11 @@ namespace SkillExam
                     int bworig = bm.Width;
                     // The font shrinks in 0.5pt steps until the title fits with 30px spare,
                     // stopping at 8pt. From 10pt that is at most four steps.
-                    while (bworig > bw - UiKit.ToPixels(30) && bsz > 8f) { bsz -= 0.5f; bfont = UiKit.MakeFont(bsz, true); bworig = TextRenderer.MeasureText(brandText.Text, bfont).Width; }
-                    brandText.Font = bfont;
+                    while (bworig > bw - UiKit.ToPixels(30) && bsz > 8f) { bsz -= 0.5f; bfont.Dispose(); bfont = UiKit.MakeFont(bsz, true); bworig = TextRenderer.MeasureText(brandText.Text, bfont).Width; }
+                    // The font that the label does not keep (the old one, or the new one when they are
+                    // equal and the label keeps the old) is disposed.
+                    Font was = brandText.Font; brandText.Font = bfont;
+                    (ReferenceEquals(brandText.Font, was) ? bfont : was).Dispose();
                     // The logo width is clamped between 26 and 52 logical px, taking whatever room
                     // the title leaves.
                     int lw = Math.Min(UiKit.ToPixels(52), Math.Max(UiKit.ToPixels(26), bw - bworig - dx));
@@ -972,8 +975,12 @@ namespace SkillExam
                 SuspendLayout();
                 // Rows are rebuilt from scratch, so any controls added through AddExtra are
                 // removed on toggle.
+                Control[] gone = new Control[col.Controls.Count];
+                col.Controls.CopyTo(gone, 0);
                 col.Controls.Clear();
                 bot.Controls.Clear();
+                // The old rows are disposed; controls added through AddExtra belong to the host.
+                foreach (Control c in gone) if (c.Tag is int) { tip.SetToolTip(c, null); c.Dispose(); }
                 // The width is in logical units, scaled here; the rebuild on toggle is what
                 // changes it.
                 Width = ToPixels(Expanded ? OpenWidth : MiniWidth);
@@ -1058,7 +1065,7 @@ namespace SkillExam
                     row.MouseEnter += onHover;
                     row.MouseLeave += onLeave;
                     // A tooltip is added only in collapsed mode, where labels are hidden.
-                    if (!Expanded) { ToolTip itip2 = new ToolTip(); itip2.SetToolTip(row, cap.Label); }
+                    if (!Expanded) tip.SetToolTip(row, cap.Label);
                     host.Controls.Add(row);
                 }
             }
