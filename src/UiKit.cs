@@ -270,10 +270,9 @@ namespace SkillExam
                         // other-bitness processes; the catch skips them.
                         string mod = p.MainModule.FileName;
                         if (string.IsNullOrEmpty(mod)) continue;
-                        // This is a plain prefix test, so a directory such as C:\App also matches
-                        // C:\App2\x.exe. Pass dir with a trailing separator to limit it to that
-                        // folder.
-                        if (mod.StartsWith(dir, StringComparison.OrdinalIgnoreCase))
+                        // dir is compared with one trailing separator, so a directory such as
+                        // C:\App does not match C:\App2\x.exe.
+                        if (mod.StartsWith(dir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase))
                         {
                             p.Kill();
                             // Each kill waits up to 4 seconds for exit, and then there is a fixed
