@@ -30,10 +30,10 @@ namespace SkillExam
         static readonly Color Ink2 = Color.FromArgb(0x26, 0x33, 0x4A);
         static readonly Color Ink3 = Color.FromArgb(0x5C, 0x6B, 0x84);
 
-        Panel head, main, stepsBar, hair;
+        Panel sidebar, main, stepsBar, hair;
         Panel[] stepBox = new Panel[6];
         Label[] stepTxt = new Label[6];
-        Label headTitle, headStep;
+        Label sidebarTitle, headStep;
         Panel body;
         Button back, next, cancel;
         ProgressBar pg;
@@ -56,7 +56,7 @@ namespace SkillExam
         Panel titleBar;
         PictureBox logoTop, logoBrand;
         Label topTitle, topVer;
-        Action headResize;
+        Action sidebarResize;
 
         public SetupForm()
         {
@@ -91,7 +91,7 @@ namespace SkillExam
             Controls.Add(titleBar);
 
             // 左侧品牌栏
-            head = new Panel { Dock = DockStyle.Left, Width = 300, BackColor = Ink };
+            sidebar = new Panel { Dock = DockStyle.Left, Width = 300, BackColor = Ink };
             try
             {
                 Stream lg = Res("logo");
@@ -99,44 +99,44 @@ namespace SkillExam
                 {
                     logoBrand = new PictureBox { Image = Image.FromStream(lg), SizeMode = PictureBoxSizeMode.Zoom };
                     logoBrand.SetBounds(36, 42, 116, 116); logoBrand.BackColor = Color.Transparent;
-                    head.Controls.Add(logoBrand);
+                    sidebar.Controls.Add(logoBrand);
                 }
             }
             catch { }
             Label kicker = new Label { Text = "SKILL COMPETITION · 2026", Font = Fnt(8f, false), ForeColor = Color.FromArgb(143, 169, 204) };
             kicker.SetBounds(36, 188, 240, 20); kicker.BackColor = Color.Transparent;
-            head.Controls.Add(kicker);
-            headTitle = new Label { Text = "2026 年示例市青禾区\n制图员职业技能竞赛", Font = Fnt(15f, true), ForeColor = Color.White };
-            headTitle.SetBounds(36, 214, 244, 84); headTitle.BackColor = Color.Transparent;
-            head.Controls.Add(headTitle);
-            Label Subtitle = new Label { Text = "在 线 答 卷", Font = Fnt(12f, false), ForeColor = Color.FromArgb(201, 220, 251) };
-            Subtitle.SetBounds(36, 306, 240, 28); Subtitle.BackColor = Color.Transparent;
-            head.Controls.Add(Subtitle);
+            sidebar.Controls.Add(kicker);
+            sidebarTitle = new Label { Text = "2026 年示例市青禾区\n制图员职业技能竞赛", Font = Fnt(15f, true), ForeColor = Color.White };
+            sidebarTitle.SetBounds(36, 214, 244, 84); sidebarTitle.BackColor = Color.Transparent;
+            sidebar.Controls.Add(sidebarTitle);
+            Label subtitle = new Label { Text = "在 线 答 卷", Font = Fnt(12f, false), ForeColor = Color.FromArgb(201, 220, 251) };
+            subtitle.SetBounds(36, 306, 240, 28); subtitle.BackColor = Color.Transparent;
+            sidebar.Controls.Add(subtitle);
             Label meta = new Label { Text = "竞赛时间\n2026 年 10 月 11 日\n\n竞赛地点\n青禾区蓝领百川职业技能培训学校\n\n安装内容\n讲师服务端 + 学员端", Font = Fnt(9f, false), ForeColor = Color.FromArgb(152, 178, 210) };
             meta.SetBounds(36, 356, 248, 230); meta.BackColor = Color.Transparent;
-            head.Controls.Add(meta);
+            sidebar.Controls.Add(meta);
             Label foot = new Label { Text = "主办单位  示例市青禾区人力资源和社会保障局\n承办单位  青禾区人社局北林分局\n                青禾区蓝领百川职业技能培训学校", Font = Fnt(8f, false), ForeColor = Color.FromArgb(122, 152, 188) };
             foot.BackColor = Color.Transparent;
-            head.Controls.Add(foot);
-            headResize = delegate
+            sidebar.Controls.Add(foot);
+            sidebarResize = delegate
             {
                 // All sidebar measurements are in logical units and are converted with ToPixels
-                // each time. That is why this delegate is re-run from Chrome and Layout2 after the
+                // each time. That is why this delegate is re-run from Chrome and LayoutMain after the
                 // DPI is known, and not only on Resize.
                 int hp = UiKit.ToPixels(36), hw = UiKit.ToPixels(244);
                 int hy = UiKit.ToPixels(188);
                 hy = Place(kicker, hp, hy, hw, UiKit.ToPixels(4));
-                hy = Place(headTitle, hp, hy, hw, UiKit.ToPixels(10));
-                hy = Place(Subtitle, hp, hy, hw, UiKit.ToPixels(18));
+                hy = Place(sidebarTitle, hp, hy, hw, UiKit.ToPixels(10));
+                hy = Place(subtitle, hp, hy, hw, UiKit.ToPixels(18));
                 hy = Place(meta, hp, hy, hw, UiKit.ToPixels(12));
-                int fw = UiKit.ToPixels(250); int fh = Mh(foot.Text, foot.Font, fw) + UiKit.ToPixels(10);
+                int fw = UiKit.ToPixels(250); int fh = MeasPx(foot.Text, foot.Font, fw) + UiKit.ToPixels(10);
                 // The footer is pinned to the bottom of the sidebar, but never placed above y=300
                 // in logical units, so a short window cannot push it up over the meta block.
-                foot.SetBounds(hp, Math.Max(UiKit.ToPixels(300), head.Height - fh - UiKit.ToPixels(26)), fw, fh);
+                foot.SetBounds(hp, Math.Max(UiKit.ToPixels(300), sidebar.Height - fh - UiKit.ToPixels(26)), fw, fh);
             };
-            // headResize is null while the constructor is still adding controls, and Resize can
+            // sidebarResize is null while the constructor is still adding controls, and Resize can
             // fire before the assignment has happened.
-            head.Resize += delegate { if (headResize != null) headResize(); };
+            sidebar.Resize += delegate { if (sidebarResize != null) sidebarResize(); };
 
             main = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
 
@@ -186,7 +186,7 @@ namespace SkillExam
             main.Controls.Add(pgPct);
             main.Controls.Add(back); main.Controls.Add(next); main.Controls.Add(cancel);
             Controls.Add(main);
-            Controls.Add(head);
+            Controls.Add(sidebar);
             Controls.Add(titleBar);
             // InitDpi must run before any ToPixels call, so the size, chrome, layout and page are
             // all rebuilt here once the form has a handle.
@@ -204,14 +204,14 @@ namespace SkillExam
                     StartPosition = FormStartPosition.CenterScreen;
                 }
                 catch { }
-                Chrome(); Layout2(); Render();
+                Chrome(); LayoutMain(); Render();
             };
             // Shown repeats the whole sequence because the DPI reported at Load can differ from
             // the one in effect once the window is on screen.
-            Shown += delegate { UiKit.InitDpi(this); Chrome(); Layout2(); Render(); };
+            Shown += delegate { UiKit.InitDpi(this); Chrome(); LayoutMain(); Render(); };
             // Render rebuilds dirBox from dir, so any text the user typed on page 2 is saved
             // first; otherwise a resize would throw away the edit.
-            Resize += delegate { if (page == 2 && dirBox != null && dirBox.Text != null) dir = dirBox.Text.Trim(); Layout2(); Render(); };
+            Resize += delegate { if (page == 2 && dirBox != null && dirBox.Text != null) dir = dirBox.Text.Trim(); LayoutMain(); Render(); };
             // This early Render runs before the DPI is initialised. It only fills the step labels,
             // and Load renders again with correct scaling.
             Render();
@@ -234,9 +234,9 @@ namespace SkillExam
         void Chrome()
         {
             PlaceTop();
-            head.Width = UiKit.ToPixels(300);
+            sidebar.Width = UiKit.ToPixels(300);
             if (logoBrand != null) logoBrand.SetBounds(UiKit.ToPixels(36), UiKit.ToPixels(42), UiKit.ToPixels(116), UiKit.ToPixels(116));
-            if (headResize != null) headResize();
+            if (sidebarResize != null) sidebarResize();
         }
 
         static void Style(Button b, bool primary, bool enabled)
@@ -281,12 +281,12 @@ namespace SkillExam
         /// pw is in pixels but Meas expects logical width, so it is divided by the scale factor
         /// first, with a floor of 40 pixels. For example, 600 px at 1.5 becomes Meas(…, 400).
         /// </summary>
-        int Mh(string text, Font f, int pw) { return Meas(text, f, (int)Math.Round(Math.Max(pw, 40) / UiKit.ScaleFactor)); }
+        int MeasPx(string text, Font f, int pw) { return Meas(text, f, (int)Math.Round(Math.Max(pw, 40) / UiKit.ScaleFactor)); }
 
         /// <summary>按文字高度排版单行/多行文本，返回下一个子控件应放的 y（含 gap）。</summary>
         int Place(Label l, int x, int y, int w, int gap)
         {
-            int h = Mh(l.Text, l.Font, w);
+            int h = MeasPx(l.Text, l.Font, w);
             l.SetBounds(x, y, w, h);
             return y + h + gap;
         }
@@ -317,14 +317,14 @@ namespace SkillExam
         }
 
         /// <summary>随窗口宽度更新步骤条、正文区与底部按钮位置。</summary>
-        void Layout2()
+        void LayoutMain()
         {
             int fw = main.Width, fh = main.Height;
             // Layout is skipped while the client area is still tiny (during creation or when
             // minimised), because the sizes worked out below would go negative.
             if (fw < UiKit.ToPixels(200) || fh < UiKit.ToPixels(200)) return;
-            head.Width = UiKit.ToPixels(300);
-            if (headResize != null) headResize();
+            sidebar.Width = UiKit.ToPixels(300);
+            if (sidebarResize != null) sidebarResize();
             stepsBar.SetBounds(UiKit.ToPixels(40), UiKit.ToPixels(18), fw - UiKit.ToPixels(80), UiKit.ToPixels(40));
             // Six equal columns share the width between 40-unit side margins, with five gaps
             // between them. For example, at fw 900 px and scale 1: (900 − 80 − 50) / 6 = 128.
@@ -335,12 +335,12 @@ namespace SkillExam
             // the bottom that holds the progress label, the progress bar and the buttons.
             body.SetBounds(0, UiKit.ToPixels(88), fw, fh - UiKit.ToPixels(88) - UiKit.ToPixels(132));
             int by = fh - UiKit.ToPixels(86);
-            int cw = UiKit.ToPixels(96), nw = UiKit.ToPixels(100), fw2 = UiKit.ToPixels(116);
+            int cw = UiKit.ToPixels(96), bw = UiKit.ToPixels(100), nw = UiKit.ToPixels(116);
             cancel.SetBounds(fw - UiKit.ToPixels(40) - cw, by, cw, UiKit.ToPixels(40));
-            back.SetBounds(cancel.Left - UiKit.ToPixels(16) - nw, by, nw, UiKit.ToPixels(40));
+            back.SetBounds(cancel.Left - UiKit.ToPixels(16) - bw, by, bw, UiKit.ToPixels(40));
             // The buttons are placed right to left: Cancel at the edge, then Back, then Next, so
             // Next ends up leftmost of the three.
-            next.SetBounds(back.Left - UiKit.ToPixels(16) - fw2, by, fw2, UiKit.ToPixels(40));
+            next.SetBounds(back.Left - UiKit.ToPixels(16) - nw, by, nw, UiKit.ToPixels(40));
             pg.SetBounds(UiKit.ToPixels(40), by - UiKit.ToPixels(22), fw - UiKit.ToPixels(80), UiKit.ToPixels(14));
             pgPct.SetBounds(UiKit.ToPixels(40), by - UiKit.ToPixels(50), fw - UiKit.ToPixels(80), UiKit.ToPixels(24));
         }
@@ -477,7 +477,7 @@ namespace SkillExam
                 ct.Enabled = (Res("teacher") != null);
                 ct.Text = ct.Enabled ? ct.Text : ct.Text + "（此安装包不含讲师服务端）";
                 ct.Checked = compTeacher; ct.Font = Fnt(11f, true);
-                ct.SetBounds(UiKit.ToPixels(20), UiKit.ToPixels(14), contentW - UiKit.ToPixels(40), Math.Max(UiKit.ToPixels(30), Mh(ct.Text, ct.Font, contentW - UiKit.ToPixels(60))));
+                ct.SetBounds(UiKit.ToPixels(20), UiKit.ToPixels(14), contentW - UiKit.ToPixels(40), Math.Max(UiKit.ToPixels(30), MeasPx(ct.Text, ct.Font, contentW - UiKit.ToPixels(60))));
                 ct.CheckedChanged += delegate { compTeacher = ct.Checked; };
                 card.Controls.Add(ct);
                 Label ct2 = L("考试服务 + 监考看板 + 阅卷台；双击图标即可监考。", 20, 52, cw - 40, 26, 10f, false);
@@ -492,7 +492,7 @@ namespace SkillExam
                 cs.Enabled = (Res("student") != null);
                 cs.Text = cs.Enabled ? cs.Text : cs.Text + "（此安装包不含学员端）";
                 cs.Checked = compStudent; cs.Font = Fnt(11f, true);
-                cs.SetBounds(UiKit.ToPixels(20), UiKit.ToPixels(14), contentW - UiKit.ToPixels(40), Math.Max(UiKit.ToPixels(30), Mh(cs.Text, cs.Font, contentW - UiKit.ToPixels(60))));
+                cs.SetBounds(UiKit.ToPixels(20), UiKit.ToPixels(14), contentW - UiKit.ToPixels(40), Math.Max(UiKit.ToPixels(30), MeasPx(cs.Text, cs.Font, contentW - UiKit.ToPixels(60))));
                 cs.CheckedChanged += delegate { compStudent = cs.Checked; };
                 card2.Controls.Add(cs);
                 Label cs2 = L("考生答题界面；自动发现考场，不用浏览器、不用输网址。", 20, 52, cw - 40, 26, 10f, false);
