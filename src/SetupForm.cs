@@ -63,7 +63,7 @@ namespace SkillExam
             Text = "蓝领百川技能竞赛考试系统 安装程序 " + Version;
             Width = 1240; Height = 726;
             MinimumSize = new Size(1100, 700);
-            FormBorderStyle = FormBorderStyle.Sizable; MaximizeBox = false; MaximizeBox = false;
+            FormBorderStyle = FormBorderStyle.Sizable; MaximizeBox = false;
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.White;
             Font = Fnt(9.5f, false);
@@ -141,7 +141,7 @@ namespace SkillExam
             main = new Panel { Dock = DockStyle.Fill, BackColor = Color.White };
 
             // 顶部步骤条
-            stepsBar = new Panel { };
+            stepsBar = new Panel();
             stepsBar.SetBounds(40, 16, 756, 38);
             stepsBar.BackColor = Color.Transparent;
             for (int i = 0; i < 6; i++)
@@ -157,7 +157,7 @@ namespace SkillExam
             }
             main.Controls.Add(stepsBar);
 
-            hair = new Panel { }; hair.SetBounds(40, 70, 756, 1); hair.BackColor = Line;
+            hair = new Panel(); hair.SetBounds(40, 70, 756, 1); hair.BackColor = Line;
             main.Controls.Add(hair);
 
             body = new Panel { BackColor = Color.White };
@@ -446,7 +446,7 @@ namespace SkillExam
                 next.Text = "下一步";
                 body.Controls.Add(L("选择安装位置", 32, 6, cw, 38, 15f, true));
                 body.Controls.Add(L("程序会装到这个目录（建议保持默认）：", 32, 62, cw, 26, 10.5f, false));
-                dirBox = new TextBox { };
+                dirBox = new TextBox();
                 dirBox.SetBounds(UiKit.ToPixels(32), UiKit.ToPixels(96), UiKit.ToPixels(620), UiKit.ToPixels(34));
                 dirBox.Text = dir; dirBox.Font = Fnt(10.5f, false);
                 // dirBox is a field so that Next and Resize can read what the user typed before
@@ -623,15 +623,15 @@ namespace SkillExam
                 {
                     Directory.CreateDirectory(dir);
                     // 讲师端/学员端装进安装目录下两个子目录
-                    string tdir = System.IO.Path.Combine(dir, "讲师端");
-                    string sdir = System.IO.Path.Combine(dir, "学员端");
+                    string tdir = Path.Combine(dir, "讲师端");
+                    string sdir = Path.Combine(dir, "学员端");
                     if (compTeacher) Directory.CreateDirectory(tdir);
                     if (compStudent) Directory.CreateDirectory(sdir);
                     Append("蓝领百川技能竞赛考试系统 版本 " + Version);
                     Append("安装位置：" + dir);
 
                     /* 讲师端下的考试程序目录 */
-                    string target = System.IO.Path.Combine(tdir, "app");
+                    string target = Path.Combine(tdir, "app");
                     if (Res("payload") != null)
                     {
                         Directory.CreateDirectory(target);
@@ -696,13 +696,13 @@ namespace SkillExam
                     // component this package does not contain.
                     if (compTeacher && Res("teacher") != null)
                     {
-                        WriteRes("teacher", System.IO.Path.Combine(tdir, "讲师服务端.exe"));
+                        WriteRes("teacher", Path.Combine(tdir, "讲师服务端.exe"));
                         Append("  · 讲师端\\讲师服务端.exe ✓");
                         Prog(92, "正在安装 讲师服务端");
                     }
                     if (compStudent && Res("student") != null)
                     {
-                        WriteRes("student", System.IO.Path.Combine(sdir, "学员端.exe"));
+                        WriteRes("student", Path.Combine(sdir, "学员端.exe"));
                         Append("  · 学员端\\学员端.exe ✓");
                         Prog(95, "正在安装 学员端");
                     }
@@ -712,12 +712,12 @@ namespace SkillExam
                     string desk = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory);
                     if (compTeacher)
                     {
-                        string grp = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "蓝领百川技能竞赛考试系统 - 讲师端");
+                        string grp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "蓝领百川技能竞赛考试系统 - 讲师端");
                         Directory.CreateDirectory(grp);
-                        Common.Shortcut(System.IO.Path.Combine(desk, "讲师服务端.lnk"), System.IO.Path.Combine(tdir, "讲师服务端.exe"), null, tdir, "蓝领百川技能竞赛考试系统 · 讲师服务端", System.IO.Path.Combine(tdir, "讲师服务端.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(grp, "讲师服务端.lnk"), System.IO.Path.Combine(tdir, "讲师服务端.exe"), null, tdir, "蓝领百川技能竞赛考试系统 · 讲师服务端", System.IO.Path.Combine(tdir, "讲师服务端.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(tdir, "卸载.lnk"), System.IO.Path.Combine(tdir, "卸载.exe"), null, tdir, "卸载 蓝领百川技能竞赛考试系统 - 讲师端", System.IO.Path.Combine(tdir, "卸载.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(grp, "卸载.lnk"), System.IO.Path.Combine(tdir, "卸载.exe"), null, tdir, "卸载 蓝领百川技能竞赛考试系统 - 讲师端", System.IO.Path.Combine(tdir, "卸载.exe"));
+                        Common.Shortcut(Path.Combine(desk, "讲师服务端.lnk"), Path.Combine(tdir, "讲师服务端.exe"), null, tdir, "蓝领百川技能竞赛考试系统 · 讲师服务端", Path.Combine(tdir, "讲师服务端.exe"));
+                        Common.Shortcut(Path.Combine(grp, "讲师服务端.lnk"), Path.Combine(tdir, "讲师服务端.exe"), null, tdir, "蓝领百川技能竞赛考试系统 · 讲师服务端", Path.Combine(tdir, "讲师服务端.exe"));
+                        Common.Shortcut(Path.Combine(tdir, "卸载.lnk"), Path.Combine(tdir, "卸载.exe"), null, tdir, "卸载 蓝领百川技能竞赛考试系统 - 讲师端", Path.Combine(tdir, "卸载.exe"));
+                        Common.Shortcut(Path.Combine(grp, "卸载.lnk"), Path.Combine(tdir, "卸载.exe"), null, tdir, "卸载 蓝领百川技能竞赛考试系统 - 讲师端", Path.Combine(tdir, "卸载.exe"));
                         Append("  · 桌面：讲师服务端 ✓");
                         // A failure to set the Python path is ignored so that it does not undo an
                         // otherwise finished install.
@@ -725,12 +725,12 @@ namespace SkillExam
                     }
                     if (compStudent)
                     {
-                        string sgrp = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "蓝领百川技能竞赛考试系统 - 学员端");
+                        string sgrp = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "蓝领百川技能竞赛考试系统 - 学员端");
                         Directory.CreateDirectory(sgrp);
-                        Common.Shortcut(System.IO.Path.Combine(desk, "学员端.lnk"), System.IO.Path.Combine(sdir, "学员端.exe"), null, sdir, "蓝领百川技能竞赛考试系统 · 学员端（考生答题）", System.IO.Path.Combine(sdir, "学员端.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(sgrp, "学员端.lnk"), System.IO.Path.Combine(sdir, "学员端.exe"), null, sdir, "蓝领百川技能竞赛考试系统 · 学员端（考生答题）", System.IO.Path.Combine(sdir, "学员端.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(sdir, "卸载.lnk"), System.IO.Path.Combine(sdir, "卸载.exe"), null, sdir, "卸载 蓝领百川技能竞赛考试系统 - 学员端", System.IO.Path.Combine(sdir, "卸载.exe"));
-                        Common.Shortcut(System.IO.Path.Combine(sgrp, "卸载.lnk"), System.IO.Path.Combine(sdir, "卸载.exe"), null, sdir, "卸载 蓝领百川技能竞赛考试系统 - 学员端", System.IO.Path.Combine(sdir, "卸载.exe"));
+                        Common.Shortcut(Path.Combine(desk, "学员端.lnk"), Path.Combine(sdir, "学员端.exe"), null, sdir, "蓝领百川技能竞赛考试系统 · 学员端（考生答题）", Path.Combine(sdir, "学员端.exe"));
+                        Common.Shortcut(Path.Combine(sgrp, "学员端.lnk"), Path.Combine(sdir, "学员端.exe"), null, sdir, "蓝领百川技能竞赛考试系统 · 学员端（考生答题）", Path.Combine(sdir, "学员端.exe"));
+                        Common.Shortcut(Path.Combine(sdir, "卸载.lnk"), Path.Combine(sdir, "卸载.exe"), null, sdir, "卸载 蓝领百川技能竞赛考试系统 - 学员端", Path.Combine(sdir, "卸载.exe"));
+                        Common.Shortcut(Path.Combine(sgrp, "卸载.lnk"), Path.Combine(sdir, "卸载.exe"), null, sdir, "卸载 蓝领百川技能竞赛考试系统 - 学员端", Path.Combine(sdir, "卸载.exe"));
                         Append("  · 桌面：学员端 ✓");
                     }
                     Append("  · 程序目录内：卸载.lnk ✓");
@@ -768,12 +768,12 @@ namespace SkillExam
                 k.SetValue("DisplayVersion", Version);
                 k.SetValue("Publisher", "示例市青禾区蓝领百川职业技能培训学校");
                 // 写 uninst 前确认文件真的落盘了
-                if (!UiKit.FileReady(System.IO.Path.Combine(cdir, "卸载.exe")))
+                if (!UiKit.FileReady(Path.Combine(cdir, "卸载.exe")))
                     MessageBox.Show("有程序文件正在被占用，可能没写完整。\n请关闭正在运行的讲师端/学员端窗口后重新安装一次。", "安装未完成", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 k.SetValue("InstallLocation", cdir);
-                k.SetValue("DisplayIcon", System.IO.Path.Combine(cdir, "卸载.exe") + ",0");
+                k.SetValue("DisplayIcon", Path.Combine(cdir, "卸载.exe") + ",0");
                 // The path is quoted because the install directory may contain spaces.
-                k.SetValue("UninstallString", "\"" + System.IO.Path.Combine(cdir, "卸载.exe") + "\"");
+                k.SetValue("UninstallString", "\"" + Path.Combine(cdir, "卸载.exe") + "\"");
                 k.SetValue("NoModify", 1, RegistryValueKind.DWord);
                 k.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             }
@@ -785,9 +785,9 @@ namespace SkillExam
             {
                 try
                 {
-                    string cdir = compTeacher ? System.IO.Path.Combine(dir, "讲师端") : System.IO.Path.Combine(dir, "学员端");
+                    string cdir = compTeacher ? Path.Combine(dir, "讲师端") : Path.Combine(dir, "学员端");
                     string fname = compTeacher ? "讲师服务端.exe" : "学员端.exe";
-                    System.Diagnostics.Process.Start(System.IO.Path.Combine(cdir, fname));
+                    Process.Start(Path.Combine(cdir, fname));
                 }
                 catch { }
             }
@@ -827,7 +827,7 @@ namespace SkillExam
             if (silent)
             {
                 string dir = (silDir == null || silDir.Trim().Length == 0) ? @"C:\CALTELIO-SkillExam" : silDir.Trim();
-                string logf = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "caltelio-setup-silent.log");
+                string logf = Path.Combine(Path.GetTempPath(), "caltelio-setup-silent.log");
                 // In silent mode the result of SilentInstaller becomes the process exit code, so
                 // scripts can check it.
                 Environment.ExitCode = SilentInstaller.Run(dir, doTeacher, doStudent, logf);
@@ -888,7 +888,7 @@ namespace SkillExam
                     for (int p = 0; p < 6; p++)
                     {
                         f.GotoPage(p);
-                        Shot.CaptureTo(f, System.IO.Path.Combine(shotAll, "wiz-" + (p + 1) + ".png"));
+                        Shot.CaptureTo(f, Path.Combine(shotAll, "wiz-" + (p + 1) + ".png"));
                     }
                     f.Close();
                 }

@@ -66,7 +66,7 @@ namespace SkillExam
                 Text = text, FlatStyle = FlatStyle.Flat,
                 FlatAppearance = { BorderSize = 1, BorderColor = Color.FromArgb(206, 216, 229), MouseOverBackColor = UiKit.Soft },
                 BackColor = Color.White, ForeColor = UiKit.Ink3, Font = UiKit.MakeFont(9f, true),
-                Size = new System.Drawing.Size(UiKit.ToPixels(28), UiKit.ToPixels(28)), Cursor = Cursors.Hand, TabStop = false,
+                Size = new Size(UiKit.ToPixels(28), UiKit.ToPixels(28)), Cursor = Cursors.Hand, TabStop = false,
                 TextAlign = ContentAlignment.MiddleCenter
             };
         }

@@ -798,7 +798,7 @@ namespace SkillExam
             public void AddExtra(Control c, int index) {
                 try {
                     if (col == null || c == null) return;
-                    c.Margin = new System.Windows.Forms.Padding(0);
+                    c.Margin = new Padding(0);
                     col.Controls.Add(c);
                     // The control is appended first and then moved, so an out-of-range index
                     // simply leaves it at the end. Separators count toward the index.

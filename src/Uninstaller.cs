@@ -326,7 +326,7 @@ namespace SkillExam
             Prog(40, "正在删除程序文件");
             string self = Application.ExecutablePath;
             string[] all = new string[0];
-            try { all = Directory.GetFiles(dir, "*", System.IO.SearchOption.AllDirectories); }
+            try { all = Directory.GetFiles(dir, "*", SearchOption.AllDirectories); }
             catch { }
             int n = all.Length, done = 0, lastStep = -1;
             foreach (string f in all)
@@ -366,7 +366,7 @@ namespace SkillExam
         }
         static void PruneDirs(string root)
         {
-            string[] ds = Directory.GetDirectories(root, "*", System.IO.SearchOption.AllDirectories);
+            string[] ds = Directory.GetDirectories(root, "*", SearchOption.AllDirectories);
             // Sorting and then reversing puts child paths such as "a\b" before their parent "a",
             // so nested empty folders can be removed in a single pass.
             Array.Sort(ds); Array.Reverse(ds);
