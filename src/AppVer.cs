@@ -6,7 +6,7 @@ namespace SkillExam
     {
         public const string Version = "1.2.4";
         /// <summary>
-        /// This build tag is separate from Version and is not read by the code shown.
+        /// The build tag that the wizard shows beside the version.
         /// </summary>
         public const string Build = "20261007-05";
     }

@@ -14,21 +14,21 @@ namespace SkillExam
     /// <summary>图形化安装向导：蓝白主题 + 侧栏品牌 + 顶部步骤条 + 组件选择。</summary>
     public class SetupForm : Form
     {
-        public const string Version = "1.2.4";
-        public const string Build = "20261007-05";
+        public const string Version = AppVer.Version;
+        public const string Build = AppVer.Build;
         public const string ProductName = "蓝领百川技能竞赛考试系统";
         /// <summary>
-        /// This key appears unused in the code shown here. RegComp writes one separate uninstall
-        /// entry per component, under this name with a " - 讲师端" or " - 学员端" suffix.
+        /// RegComp writes one separate uninstall entry per component, under this name with a
+        /// " - 讲师端" or " - 学员端" suffix.
         /// </summary>
         const string UninstKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LLBC技能竞赛考试系统";
 
-        static readonly Color Ink = Color.FromArgb(0x0B, 0x15, 0x26);
-        static readonly Color Brand = Color.FromArgb(0x0E, 0x3E, 0x82);
-        static readonly Color Brand2 = Color.FromArgb(0x16, 0x68, 0xE3);
-        static readonly Color Line = Color.FromArgb(0xE3, 0xE8, 0xF1);
-        static readonly Color Ink2 = Color.FromArgb(0x26, 0x33, 0x4A);
-        static readonly Color Ink3 = Color.FromArgb(0x5C, 0x6B, 0x84);
+        static readonly Color Ink = UiKit.Ink;
+        static readonly Color Brand = UiKit.Brand;
+        static readonly Color Brand2 = UiKit.Brand2;
+        static readonly Color Line = UiKit.Line;
+        static readonly Color Ink2 = UiKit.Ink2;
+        static readonly Color Ink3 = UiKit.Ink3;
 
         Panel sidebar, main, stepsBar, hair;
         Panel[] stepBox = new Panel[6];
@@ -254,7 +254,7 @@ namespace SkillExam
             {
                 b.BackColor = Color.White; b.ForeColor = Brand;
                 b.FlatAppearance.BorderColor = Line;
-                b.FlatAppearance.MouseOverBackColor = Color.FromArgb(237, 243, 254);
+                b.FlatAppearance.MouseOverBackColor = UiKit.Soft;
             }
         }
 
@@ -387,8 +387,8 @@ namespace SkillExam
             {
                 bool on = (i == page), done = (i < page);
                 stepTxt[i].Text = (i + 1) + "  " + names[i];
-                stepBox[i].BackColor = on ? Brand2 : (done ? Color.FromArgb(237, 247, 242) : Line);
-                stepTxt[i].ForeColor = on ? Color.White : (done ? Color.FromArgb(30, 122, 87) : Ink3);
+                stepBox[i].BackColor = on ? Brand2 : (done ? UiKit.OkSoft : Line);
+                stepTxt[i].ForeColor = on ? Color.White : (done ? UiKit.Ok : Ink3);
                 stepTxt[i].Font = new Font("Microsoft YaHei UI", 9.5f, on ? FontStyle.Bold : FontStyle.Regular);
             }
             back.Visible = (page > 0 && page < 4);
@@ -413,7 +413,7 @@ namespace SkillExam
                 body.Controls.Add(L("考试当天不需要互联网，同一局域网即可。", 32, 202, cw, 26, 10.5f, false));
                 Panel tip = new Panel();
                 tip.SetBounds(UiKit.ToPixels(32), fh - UiKit.ToPixels(84), contentW, UiKit.ToPixels(58));
-                tip.BackColor = Color.FromArgb(237, 243, 254);
+                tip.BackColor = UiKit.Soft;
                 Label tp = L("装完后桌面会出现图标；卸载在程序目录或「设置 → 应用」。", 18, 15, cw - 36, 26, 10.0f, false);
                 tp.SetBounds(UiKit.ToPixels(18), UiKit.ToPixels(15), tip.Width - UiKit.ToPixels(36), tp.Height);
                 tip.Controls.Add(tp);
@@ -533,9 +533,9 @@ namespace SkillExam
                 body.Controls.Add(L("安装完成", 32, 6, cw, 38, 15f, true));
                 Panel ok = new Panel();
                 ok.SetBounds(UiKit.ToPixels(32), UiKit.ToPixels(64), contentW, UiKit.ToPixels(58));
-                ok.BackColor = Color.FromArgb(237, 247, 242);
+                ok.BackColor = UiKit.OkSoft;
                 Label ol = L("✓  程序已装好，桌面图标可直接双击使用", 20, 16, cw - 40, 26, 11f, true);
-                ol.ForeColor = Color.FromArgb(30, 122, 87);
+                ol.ForeColor = UiKit.Ok;
                 ol.SetBounds(UiKit.ToPixels(18), UiKit.ToPixels(15), ok.Width - UiKit.ToPixels(36), ol.Height);
                 ok.Controls.Add(ol);
                 body.Controls.Add(ok);
@@ -738,8 +738,8 @@ namespace SkillExam
                     Prog(99, "正在登记卸载项");
                     // Entries are written under HKLM, which needs administrator rights. If writing
                     // fails, the catch below reports the whole install as failed.
-                    if (compTeacher) RegComp(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LLBC技能竞赛考试系统 - 讲师端", tdir, " - 讲师端");
-                    if (compStudent) RegComp(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\LLBC技能竞赛考试系统 - 学员端", sdir, " - 学员端");
+                    if (compTeacher) RegComp(UninstKey + " - 讲师端", tdir, " - 讲师端");
+                    if (compStudent) RegComp(UninstKey + " - 学员端", sdir, " - 学员端");
                     Append("安装完成。");
                     Prog(100, "安装完成");
                     ok = true;

@@ -32,7 +32,7 @@ namespace SkillExam
             using (RegistryKey rk = Registry.LocalMachine.CreateSubKey(key))
             {
                 rk.SetValue("DisplayName", "蓝领百川技能竞赛考试系统" + suffix + "（离线局域网版）");
-                rk.SetValue("DisplayVersion", "1.2.4");
+                rk.SetValue("DisplayVersion", AppVer.Version);
                 rk.SetValue("Publisher", "佛山市南海区蓝领百川职业技能培训学校");
                 rk.SetValue("InstallLocation", cdir);
                 rk.SetValue("DisplayIcon", Path.Combine(cdir, "卸载.exe") + ",0");
@@ -55,7 +55,7 @@ namespace SkillExam
                 string tdir = Path.Combine(dir, "讲师端"), cdir = Path.Combine(dir, "学员端");
                 if (teacher) Directory.CreateDirectory(tdir);
                 if (student) Directory.CreateDirectory(cdir);
-                log("蓝领百川技能竞赛考试系统 版本 1.2.4");
+                log("蓝领百川技能竞赛考试系统 版本 " + AppVer.Version);
                 log("安装位置：" + dir);
 
                 // 写入前先关掉安装目录里正在运行的程序，避免文件被占用导致静默安装失败
