@@ -840,9 +840,8 @@ namespace SkillExam
                 try { brandLogo.Image = LogoBrand(); } catch { }
                 brandLogo.SizeMode = PictureBoxSizeMode.Zoom;
                 brandLogo.BackColor = Color.Transparent;
-                PictureBox bl = brandLogo;
                 // This placeholder is drawn only when no logo image exists.
-                bl.Paint += delegate(object s2, PaintEventArgs e)
+                brandLogo.Paint += delegate(object s2, PaintEventArgs e)
                 {
                     if (brandLogo.Image != null) return;
                     Rectangle r = new Rectangle(0, 0, brandLogo.Width - 1, brandLogo.Height - 1);
@@ -869,16 +868,14 @@ namespace SkillExam
                 // Style() skips controls whose Tag is null, so the toggle and separators keep
                 // their own colours.
                 tgl.Tag = null;     // 切换钮不参与“选中”着色
-                Panel tg = tgl;
-                tg.Paint += delegate(object s2, PaintEventArgs e)
+                tgl.Paint += delegate(object s2, PaintEventArgs e)
                 {
-                    Color col0 = Ink2;
                     int box = UiKit.ToPixels(16);
-                    UiKit.DrawIcon(e.Graphics, "sidebar", new Rectangle((tgl.Width - box) / 2, (tgl.Height - box) / 2, box, box), col0);
+                    UiKit.DrawIcon(e.Graphics, "sidebar", new Rectangle((tgl.Width - box) / 2, (tgl.Height - box) / 2, box, box), Ink2);
                 };
-                tg.MouseEnter += new EventHandler((object s2, EventArgs e) => { tgl.BackColor = Color.FromArgb(240, 243, 248); tgl.Invalidate(); });
-                tg.MouseLeave += new EventHandler((object s2, EventArgs e) => { tgl.BackColor = Color.White; tgl.Invalidate(); });
-                tg.Click += new EventHandler((object s2, EventArgs e) => Toggle());
+                tgl.MouseEnter += (s2, e) => { tgl.BackColor = Color.FromArgb(240, 243, 248); tgl.Invalidate(); };
+                tgl.MouseLeave += (s2, e) => { tgl.BackColor = Color.White; tgl.Invalidate(); };
+                tgl.Click += (s2, e) => Toggle();
                 tip = new ToolTip();
                 Controls.Add(tgl);
                 // The toggle must stay above the brand controls and the column that share its
@@ -1040,31 +1037,28 @@ namespace SkillExam
                     row.BackColor = Color.White;
                     // Style() reads this Tag back as an int, so it must stay an int.
                     row.Tag = idx;
-                    // These locals are fresh per iteration so each handler binds its own row and
-                    // index.
-                    NavItem cap = it; Panel cc2 = row; int cidx = idx;   // Paint/Click/Hover 的局部实例
                     row.Paint += delegate(object s2, PaintEventArgs e) {
-                        bool on2 = IsOn(cidx);
-                        Color cIcon = on2 ? Color.White : (IsPrimary(cidx) ? Brand2 : Ink2);
+                        bool on2 = IsOn(idx);
+                        Color cIcon = on2 ? Color.White : (IsPrimary(idx) ? Brand2 : Ink2);
                         int box = ToPixels(18);
-                        int bx = Expanded ? ToPixels(10) : (cc2.Width - box) / 2;
-                        DrawIcon(e.Graphics, cap.Icon, new Rectangle(bx, (cc2.Height - box) / 2, box, box), cIcon);
+                        int bx = Expanded ? ToPixels(10) : (row.Width - box) / 2;
+                        DrawIcon(e.Graphics, it.Icon, new Rectangle(bx, (row.Height - box) / 2, box, box), cIcon);
                         if (Expanded)
                         {
-                            Rectangle rc = new Rectangle(ToPixels(36), 0, cc2.Width - ToPixels(42), cc2.Height);
-                            TextRenderer.DrawText(e.Graphics, cap.Label, lf, rc, cIcon, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
+                            Rectangle rc = new Rectangle(ToPixels(36), 0, row.Width - ToPixels(42), row.Height);
+                            TextRenderer.DrawText(e.Graphics, it.Label, lf, rc, cIcon, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter | TextFormatFlags.NoPadding);
                         }
                     };
                     // Only Stateful items change selection; the others just run their handler.
-                    EventHandler onClick = delegate(object s2, EventArgs e) { if (cap.Stateful) { sel = cidx; Style(); } if (cap.OnClick != null) cap.OnClick(s2, e); };
-                    EventHandler onHover = delegate(object s2, EventArgs e) { if (!IsOn(cidx)) { cc2.BackColor = Color.FromArgb(244, 247, 252); cc2.Invalidate(); } };
+                    EventHandler onClick = delegate(object s2, EventArgs e) { if (it.Stateful) { sel = idx; Style(); } if (it.OnClick != null) it.OnClick(s2, e); };
+                    EventHandler onHover = delegate(object s2, EventArgs e) { if (!IsOn(idx)) { row.BackColor = Color.FromArgb(244, 247, 252); row.Invalidate(); } };
                     // Leaving calls Style() to repaint all rows, which clears hover from this one.
                     EventHandler onLeave = delegate(object s2, EventArgs e) { Style(); };
                     row.Click += onClick;
                     row.MouseEnter += onHover;
                     row.MouseLeave += onLeave;
                     // A tooltip is added only in collapsed mode, where labels are hidden.
-                    if (!Expanded) tip.SetToolTip(row, cap.Label);
+                    if (!Expanded) tip.SetToolTip(row, it.Label);
                     host.Controls.Add(row);
                 }
             }
